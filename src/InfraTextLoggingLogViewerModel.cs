@@ -221,7 +221,7 @@ namespace InfraTextLoggingLogViewerPlugin
             // Shifts the zone-less time by the same offset that GetUniqueTimeStamp added, so both
             // timestamps stay unique and in the same order whichever one the file details select.
             ignoreTimeZoneTimeStamp += uniqueTimeStamp - timeStamp;
-            return (timeStamp, ignoreTimeZoneTimeStamp);
+            return (uniqueTimeStamp, ignoreTimeZoneTimeStamp);
         }
 
         private static Audience ParseAudience(string category)
