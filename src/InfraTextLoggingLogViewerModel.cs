@@ -19,7 +19,7 @@ namespace InfraTextLoggingLogViewerPlugin
     {
         private const int NrOfFields = 8;
         private const string LogDateFormat = "yy-MM-dd";
-        private const string LogTimeFormat = "HH:mm:ss.ffffffzzzzzz";
+        private const string LogTimeFormat = "HH:mm:ss.ffffffzzz";
         private const string LogTimeFormatNoTimeZone = "HH:mm:ss.ffffff";
 
         public InfraTextLoggingLogViewerModel(
